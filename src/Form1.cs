@@ -220,6 +220,13 @@ namespace RyTuneXSetup
             void SetProgressValue(IntPtr hwnd, ulong ullCompleted, ulong ullTotal);
             void SetProgressState(IntPtr hwnd, TBPFLAG tbpFlags);
         }
+
+        [ComImport]
+        [Guid("56FDF344-FD6D-11d0-958A-006097C9A090")]
+        [ClassInterface(ClassInterfaceType.None)]
+        private class CTaskbarList
+        {
+        }
         #endregion
 
         /// <summary>
