@@ -156,7 +156,7 @@ namespace RyTuneXSetup.Tests
         private static string WaitForWindow(string name)
         {
             string id = null;
-            Assert.True(WaitFor(() => (id = Run("xdotool", "search --name \"^" + name + "$\"").Split('\n')[0]) != ""), "no window named " + name);
+            Assert.True(WaitFor(() => (id = Run("xdotool", "search --onlyvisible --name \"^" + name + "$\"").Split('\n')[0]) != ""), "no window named " + name);
             return id;
         }
 
