@@ -33,7 +33,7 @@ namespace RyTuneXSetup.Tests
             Click("Install");
             Assert.Contains("Installation succeeded", AnswerDialog());
             AssertExits();
-            Assert.True(File.Exists(Path.Combine(state, "packages", "Elvetra.RyTuneX")));
+            Assert.True(Registered());
             UseRootStore(store => Assert.Single(FindCertificate(store)));
         }
 
@@ -43,7 +43,7 @@ namespace RyTuneXSetup.Tests
             Start("--silent");
             Assert.Contains("Update succeeded", AnswerDialog());
             AssertExits();
-            Assert.True(File.Exists(Path.Combine(state, "packages", "Elvetra.RyTuneX")));
+            Assert.True(Registered());
             Assert.True(WaitFor(() => Record("launches.log") == "Elvetra.RyTuneX_h37fyha1qbnfe!App\n"));
             Assert.Equal("rytunex.exe\n", Record("taskkill.log"));
         }
@@ -54,7 +54,7 @@ namespace RyTuneXSetup.Tests
             // A dialog would block the program until answered, so it would not exit.
             Start("--packagemanager");
             AssertExits();
-            Assert.True(File.Exists(Path.Combine(state, "packages", "Elvetra.RyTuneX")));
+            Assert.True(Registered());
             Assert.Equal("", Record("launches.log"));
         }
 
@@ -110,6 +110,11 @@ namespace RyTuneXSetup.Tests
         {
             Assert.True(setup.WaitForExit(60000), "the program did not exit");
             Assert.Equal(0, setup.ExitCode);
+        }
+
+        private bool Registered()
+        {
+            return File.Exists(Path.Combine(state, "packages", "Elvetra.RyTuneX"));
         }
 
         private string Record(string name)
@@ -173,7 +178,11 @@ namespace RyTuneXSetup.Tests
         {
             string ok = WaitForWindow("OK");
             string text = null;
-            Assert.True(WaitFor(() => (text = Run("xdotool", "windowfocus " + ok + " key ctrl+c") + Run("xclip", "-o -selection clipboard")) != ""));
+            Assert.True(WaitFor(() =>
+            {
+                Run("xdotool", "windowfocus " + ok + " key ctrl+c");
+                return (text = Run("xclip", "-o -selection clipboard")) != "";
+            }));
             Run("xdotool", "key Return");
             return text;
         }
