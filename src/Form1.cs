@@ -80,6 +80,9 @@ namespace RyTuneXSetup
 
         private ITaskbarList3 taskbar;
         private TBPFLAG currentTaskbarState = TBPFLAG.TBPF_NOPROGRESS;
+        // Set by InitializeSilentMode, which reports install failures itself, so the install
+        // helpers then show no dialog of their own.
+        private bool silentMode;
 
         private void InitializeTaskbarProgress()
         {
@@ -344,6 +347,7 @@ namespace RyTuneXSetup
 
         private async void InitializeSilentMode(bool package)
         {
+            silentMode = true;
             // This is created before the try so every failure path, including the catch, can
             // relaunch the app. The command opens the packaged app through explorer's
             // shell:appsFolder.
@@ -425,6 +429,10 @@ namespace RyTuneXSetup
                 CompleteTaskbarProgress(success: false);
                 Application.Exit();
             }
+            finally
+            {
+                launchProcess.Dispose();
+            }
         }
 
         /// <summary>
@@ -499,7 +507,8 @@ namespace RyTuneXSetup
 
                     if (p.ExitCode != 0)
                     {
-                        ShowError("Installation failed: " + errorOutput);
+                        if (!silentMode)
+                            ShowError("Installation failed: " + errorOutput);
                         SetTaskbarError();
                         return false;
                     }
@@ -512,7 +521,8 @@ namespace RyTuneXSetup
             catch (Exception ex)
             {
                 _statusLabel.Text = string.Empty;
-                ShowError("Error Installing Package: " + ex.Message);
+                if (!silentMode)
+                    ShowError("Error Installing Package: " + ex.Message);
                 SetTaskbarError();
                 return false;
             }
@@ -538,7 +548,8 @@ namespace RyTuneXSetup
             catch (Exception ex)
             {
                 _statusLabel.Text = string.Empty;
-                ShowError("Certificate error: " + ex.Message);
+                if (!silentMode)
+                    ShowError("Certificate error: " + ex.Message);
                 SetTaskbarError();
                 return false;
             }

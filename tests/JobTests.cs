@@ -71,7 +71,8 @@ namespace RyTuneXSetup.Tests
         {
             // A file where the state folder should be: Add-AppxPackage cannot register the package.
             File.WriteAllText(state, "");
-            Start("--packagemanager");
+            Start("");
+            Click("Install");
             Assert.Contains("Installation failed: Add-AppxPackage: deployment failed", AnswerDialog());
             AssertExits();
         }
