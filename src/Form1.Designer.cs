@@ -189,7 +189,7 @@ namespace RyTuneXSetup
             this._linkLabel.TabStop = true;
             this._linkLabel.Text = "Website";
             this._linkLabel.VisitedLinkColor = System.Drawing.Color.SkyBlue;
-            this._linkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.LinkLabel1_LinkClicked);
+            this._linkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.LinkLabel_LinkClicked);
             this._installButton.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
             this._installButton.AutoSize = true;
             this._installButton.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
@@ -203,7 +203,7 @@ namespace RyTuneXSetup
             this._installButton.TabIndex = 1;
             this._installButton.Text = "Install";
             this._installButton.UseVisualStyleBackColor = true;
-            this._installButton.Click += new System.EventHandler(this.Button1_Click);
+            this._installButton.Click += new System.EventHandler(this.InstallButton_Click);
             this.AutoScaleDimensions = new System.Drawing.SizeF(120F, 120F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.BackColor = System.Drawing.Color.FromArgb(32, 32, 32);

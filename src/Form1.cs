@@ -574,7 +574,7 @@ namespace RyTuneXSetup
             }
         }
 
-        private async void Button1_Click(object sender, EventArgs e)
+        private async void InstallButton_Click(object sender, EventArgs e)
         {
             _statusLabel.Text = "Initializing";
             _progressBar.Style = ProgressBarStyle.Marquee;
@@ -660,7 +660,7 @@ namespace RyTuneXSetup
             MessageBox.Show(message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
-        private void LinkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void LinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             Process.Start(new ProcessStartInfo
             {
