@@ -345,7 +345,7 @@ namespace RyTuneXSetup
             return IsGZip(bytes) ? DecompressGZip(bytes) : bytes;
         }
 
-        private async void InitializeSilentMode(bool package)
+        private async void InitializeSilentMode(bool packageManagerMode)
         {
             silentMode = true;
             // This is created before the try so every failure path, including the catch, can
@@ -364,7 +364,7 @@ namespace RyTuneXSetup
                 if (setupBytes == null || certBytes == null)
                 {
                     SetTaskbarError();
-                    if (!package){
+                    if (!packageManagerMode){
                         ShowError("Required resources are missing.");
                         launchProcess.Start();
                     }
@@ -376,7 +376,7 @@ namespace RyTuneXSetup
                 if (!InstallCertToRoot(certBytes))
                 {
                     SetTaskbarError();
-                    if (!package){
+                    if (!packageManagerMode){
                         ShowError("Validation error installing certificate.");
                         launchProcess.Start();
                     }
@@ -391,7 +391,7 @@ namespace RyTuneXSetup
                 if (!await InstallSetupAsync(setupBytes))
                 {
                     SetTaskbarError();
-                    if (!package){
+                    if (!packageManagerMode){
                         ShowError("Package install failed.");
                         launchProcess.Start();
                     }
@@ -403,7 +403,7 @@ namespace RyTuneXSetup
                 if (!await IsPackageInstalledAsync("Elvetra.RyTuneX"))
                 {
                     SetTaskbarError();
-                    if (!package)
+                    if (!packageManagerMode)
                     {
                         ShowError("Installation reported success, but package was not found.");
                         launchProcess.Start();
@@ -412,7 +412,7 @@ namespace RyTuneXSetup
                     Application.Exit();
                     return;
                 }
-                if (package == false) {
+                if (packageManagerMode == false) {
                     MessageBox.Show("Update succeeded", "RyTuneX Update", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     FlashTaskbar();
                     launchProcess.Start();
